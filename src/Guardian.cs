@@ -43,7 +43,7 @@ namespace TrophyGuard
             AccessTools.Method(typeof(BaseAI), "HavePath"));
         private static readonly Func<BaseAI, float, bool> BaseUpdate =
             AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.Method(
-                typeof(BaseAI), "UpdateAI"), null, false);
+                typeof(BaseAI), "UpdateAI"), null, false, new[] { typeof(BaseAI), typeof(float) });
         private static readonly Action<BaseAI, GameObject, float> Follow =
             AccessTools.MethodDelegate<Action<BaseAI, GameObject, float>>(
                 AccessTools.Method(typeof(BaseAI), "Follow"));

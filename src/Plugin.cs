@@ -7,7 +7,6 @@ using Jotunn.Utils;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Terminal = global::Terminal;
 using UnityEngine;
 
 namespace TrophyGuard

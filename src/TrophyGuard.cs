@@ -30,7 +30,7 @@ namespace TrophyGuard
         bool CanStore(OperationTicket ticket);
         bool Store(OperationTicket ticket);
     }
-    internal enum Order { Follow = 0, Stay = 1, Guard = 2 }
+    internal enum Order { Follow = 0, Stay = 1, Guard = 2, Recovery = 3 }
     internal enum BottleBiome { Meadows = 0, BlackForest = 1, Swamp = 2, Mountain = 3, Plains = 4, Mistlands = 5, AshLands = 6, DeepNorth = 7 }
     [HarmonyPatch(typeof(Player), "Interact")]
     internal static class AllyInteract

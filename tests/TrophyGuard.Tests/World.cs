@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using TrophyGuard.Example;
 using UnityEngine;
 using Xunit;
@@ -26,6 +27,37 @@ namespace TrophyGuard.Tests
                 Host.RunUntil(() => Network.SessionReady);
             }
         }
+    }
+
+    internal static class Play
+    {
+        private static long nextPlayer = 8000L;
+
+        /// <summary>A new character joins as the local player, so each test has its own guardians.</summary>
+        internal static Player NewPlayer(string name = "Sigrun")
+        {
+            if (Player.m_localPlayer) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+            Player player = Game.instance.SpawnPlayer(new Vector3(0f, Physics.groundHeight, 0f), ++nextPlayer, name);
+            MessageHud.instance.m_shown.Clear();
+            Host.Frame(2);
+            return player;
+        }
+
+        internal static ItemDrop.ItemData Give(Player player, string prefabName, int count = 1)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab; item.m_stack = count;
+            Assert.True(player.GetInventory().AddItem(item));
+            return item;
+        }
+
+        internal static Guardian[] Guardians(Player owner) =>
+            Character.GetAllCharacters().Select(c => c.GetComponent<Guardian>()).Where(g => g && g.Owner == owner.GetPlayerID()).ToArray();
+
+        internal static bool Shown(string key) => MessageHud.instance.m_shown.Contains(Texts.T(key));
+
+        internal static bool Wait(Func<bool> done) => Host.RunUntil(done);
     }
 
     [CollectionDefinition("world", DisableParallelization = true)]

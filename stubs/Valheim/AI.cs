@@ -21,7 +21,7 @@ public class BaseAI : MonoBehaviour
     public float m_randomMoveRange = 5f;
     protected Character m_character;
     protected ZNetView m_nview;
-    private float m_timeSinceHurt = 99999f;
+    protected float m_timeSinceHurt = 99999f;
     private bool m_alerted;
     private Vector3 m_moveDir, m_spawnPoint, m_randomMoveTarget;
     private float m_randomMoveUpdateTimer;
@@ -218,7 +218,9 @@ public class MonsterAI : BaseAI
     {
         if (m_targetCreature && (m_targetCreature.IsDead() || !CanSeeTarget(m_targetCreature))) m_targetCreature = null;
         if (!m_targetCreature) m_targetCreature = FindEnemy();
+        // A creature with nothing to fight calms down 10 s after it was last hurt.
         if (m_targetCreature) SetAlerted(true);
+        else if (m_timeSinceHurt >= 10f) SetAlerted(false);
     }
 }
 

@@ -250,6 +250,12 @@ public sealed class ZNet : MonoBehaviour
         m_peers.Add(peer);
         return peer;
     }
+    /// <summary>A player leaves: the peer entry goes and its character object with it.</summary>
+    public void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(peer.m_characterID));
+    }
     private void Update() => ZRoutedRpc.instance?.Update();
 }
 

@@ -11,13 +11,6 @@ namespace TrophyGuard.Tests
     {
         public CaptureTests() => World.Start();
 
-        private static Guardian Summon(Player player, string id)
-        {
-            player.UseItem(player.GetInventory(), Play.Give(player, "TG_Bottle_" + id), true);
-            Assert.True(Play.Wait(() => Play.Guardians(player).Length == 1 && Play.Shown("tg_ok")));
-            return Play.Guardians(player)[0];
-        }
-
         private static bool Capture(Player player, Guardian guardian)
         {
             ZInput.SetKey(KeyCode.LeftAlt, true);
@@ -31,7 +24,7 @@ namespace TrophyGuard.Tests
         public void CapturesIntoARestingBottle()
         {
             Player player = Play.NewPlayer("Halla");
-            Guardian guardian = Summon(player, "Wolf");
+            Guardian guardian = Play.Summon(player, "Wolf");
             Capture(player, guardian);
             Assert.True(Play.Shown("tg_need_vial"));
             Play.Give(player, "BlobVial", 3);
@@ -55,7 +48,7 @@ namespace TrophyGuard.Tests
         public void ReleasesTheSameGuardianOnce()
         {
             Player player = Play.NewPlayer("Orm");
-            Guardian guardian = Summon(player, "Troll");
+            Guardian guardian = Play.Summon(player, "Troll");
             guardian.Character.Damage(new HitData { m_damage = { m_blunt = guardian.Character.GetMaxHealth() / 2f } });
             Assert.True(Play.Wait(() => guardian.CanBottle()));
             Play.Give(player, "BlobVial");

@@ -15,10 +15,7 @@ namespace TrophyGuard.Tests
         public void SummonsAGuardianFromABottle()
         {
             Player player = Play.NewPlayer("Astrid");
-            ItemDrop.ItemData bottle = Play.Give(player, "TG_Bottle_Greydwarf");
-            player.UseItem(player.GetInventory(), bottle, true);
-            Assert.True(Play.Wait(() => Play.Guardians(player).Length == 1 && Play.Shown("tg_ok")));
-            Guardian guardian = Play.Guardians(player)[0];
+            Guardian guardian = Play.Summon(player, "Greydwarf");
             Assert.Empty(player.GetInventory().GetAllItems());
             Assert.Equal("Greydwarf", guardian.DisplayName());
             Assert.Equal(guardian.Character.GetMaxHealth(), guardian.Character.GetHealth());
@@ -60,9 +57,7 @@ namespace TrophyGuard.Tests
         public void CommandsFollowStayGuardAndRename()
         {
             Player player = Play.NewPlayer("Bjarke");
-            player.UseItem(player.GetInventory(), Play.Give(player, "TG_Bottle_Skeleton"), true);
-            Assert.True(Play.Wait(() => Play.Guardians(player).Length == 1));
-            Guardian guardian = Play.Guardians(player)[0];
+            Guardian guardian = Play.Summon(player, "Skeleton");
             string Hover() => guardian.Character.GetHoverText();
             void Use(KeyCode key, Order order, int radius)
             {

@@ -37,7 +37,8 @@ namespace TrophyGuard.Tests
         internal static Player NewPlayer(string name = "Sigrun")
         {
             if (Player.m_localPlayer) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
-            Player player = Game.instance.SpawnPlayer(new Vector3(0f, Physics.groundHeight, 0f), ++nextPlayer, name);
+            // Each character starts 100 m from the last, clear of the guardians that earlier tests left.
+            Player player = Game.instance.SpawnPlayer(new Vector3((++nextPlayer - 8000L) * 100f, Physics.groundHeight, 0f), nextPlayer, name);
             MessageHud.instance.m_shown.Clear();
             Host.Frame(2);
             return player;
@@ -50,6 +51,14 @@ namespace TrophyGuard.Tests
             item.m_dropPrefab = prefab; item.m_stack = count;
             Assert.True(player.GetInventory().AddItem(item));
             return item;
+        }
+
+        internal static Guardian Summon(Player player, string id)
+        {
+            MessageHud.instance.m_shown.Clear();
+            player.UseItem(player.GetInventory(), Give(player, "TG_Bottle_" + id), true);
+            Assert.True(Wait(() => Guardians(player).Length == 1 && Shown("tg_ok")));
+            return Guardians(player)[0];
         }
 
         internal static Guardian[] Guardians(Player owner) =>

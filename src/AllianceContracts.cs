@@ -135,7 +135,7 @@ internal sealed class AllianceJournal
             !long.TryParse(f[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out long owner) ||
             !long.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out long ally) ||
             !Guid.TryParseExact(f[2], "N", out _) || (f[3] != "0" && f[3] != "1") ||
-            !requests.Add(f[0] + '|' + f[2]))
+            !requests.Add(owner.ToString(CultureInfo.InvariantCulture) + '|' + f[2]))
             throw new InvalidDataException("Invalid allies journal");
         permissions.Set(owner, ally, f[3] == "1");
         rows.Add(line);

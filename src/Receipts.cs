@@ -28,7 +28,7 @@ namespace TrophyGuard
                 // Any malformed or duplicate line aborts loading rather than silently dropping a
                 // receipt.
                 long key; if (cells.Length != 4 || !long.TryParse(cells[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out key) || !Valid(key, cells[1], cells[2], cells[3])) throw new InvalidDataException("Invalid summon journal: " + path);
-                string index = cells[0] + "|" + cells[1];
+                string index = Key(key, cells[1]);
                 if (rows.ContainsKey(index)) throw new InvalidDataException("Duplicate summon journal entry: " + path);
                 rows.Add(index, cells[2] + "|" + cells[3]); Index(cells[3]);
             }

@@ -449,7 +449,7 @@ namespace TrophyGuard
                 Ai.StopMoving();
                 return;
             }
-            if (Mode == Order.Stay) { Ai.StopMoving(); return; }
+            if (Mode == Order.Stay) { Move(Ai, dt, Center, 0.25f, false); return; }
             if (Time.time >= nextPoint)
             {
                 Vector2 r = UnityEngine.Random.insideUnitCircle *

@@ -255,10 +255,7 @@ namespace Jotunn.Managers
         public CustomLocalization GetLocalization() => localization;
     }
 
-    public sealed class ConfigurationSynchronizationEventArgs : EventArgs
-    {
-        public bool InitialSynchronization { get; set; }
-    }
+    public sealed class ConfigurationSynchronizationEventArgs : EventArgs { }
 
     public static class SynchronizationManager
     {

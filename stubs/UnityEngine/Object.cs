@@ -278,7 +278,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 eulerAngles => rotation.eulerAngles;
-        public int childCount => children.Count;
         public void SetParent(Transform value, bool worldPositionStays)
         {
             parentTransform?.children.Remove(this);

@@ -76,7 +76,6 @@ namespace UnityEngine
         public float GetFloat(string name) => properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetColor(string name, Color value) => properties[name] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => properties["tag:" + tag] = value;
     }
 

@@ -158,6 +158,8 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public float m_alertRange = 9f;
+    /// <summary>Seconds between two uses of a weapon.</summary>
+    public float m_minAttackInterval = 1f;
     public bool m_attackPlayerObjects = true, m_enableHuntPlayer, m_sleeping, m_fleeIfHurtWhenTargetCantBeReached = true, m_fleeIfNotAlerted;
     public bool m_circulateWhileCharging, m_circulateWhileChargingFlying;
     public float m_fleeIfLowHealth, m_circleTargetDuration = 5f;
@@ -187,7 +189,7 @@ public class MonsterAI : BaseAI
             ItemDrop.ItemData weapon = humanoid ? humanoid.GetInventory().GetAllItems().FirstOrDefault(i => i.IsWeapon() && i.m_shared.m_aiTargetType == ItemDrop.ItemData.AiTarget.Enemy) ?? humanoid.GetCurrentWeapon() : null;
             float range = weapon?.m_shared.m_aiAttackRange ?? 2f;
             if (!MoveTo(dt, m_targetCreature.transform.position, range, true)) return true;
-            if (weapon != null) { humanoid.EquipItem(weapon); humanoid.StartAttack(m_targetCreature, false); }
+            if (weapon != null && humanoid.GetTimeSinceLastAttack() >= m_minAttackInterval) { humanoid.EquipItem(weapon); humanoid.StartAttack(m_targetCreature, false); }
             return true;
         }
         if (m_follow) { Follow(m_follow, dt); return true; }
@@ -198,6 +200,7 @@ public class MonsterAI : BaseAI
     /// <summary>A creature with a heal or buff weapon uses it on a friend that needs it.</summary>
     private bool Support(Humanoid humanoid, float dt)
     {
+        if (humanoid.GetTimeSinceLastAttack() < m_minAttackInterval) return false;
         foreach (ItemDrop.ItemData weapon in humanoid.GetInventory().GetAllItems().Where(i => i.IsWeapon()))
         {
             ItemDrop.ItemData.AiTarget kind = weapon.m_shared.m_aiTargetType;

@@ -25,8 +25,7 @@ public sealed class HitData
     public DamageTypes m_damage;
     public ZDOID m_attacker = ZDOID.None;
     public int m_statusEffectHash;
-    public Vector3 m_point, m_dir;
-    public float m_pushForce;
+    public Vector3 m_point;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public Character GetAttacker()
     {
@@ -143,7 +142,7 @@ public class Character : MonoBehaviour, IDestructible
 public class Humanoid : Character
 {
     [Serializable] public class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
-    [Serializable] public class RandomItem { public GameObject m_prefab; public float m_chance = 0.5f; }
+    [Serializable] public class RandomItem { public GameObject m_prefab; }
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];
@@ -222,7 +221,6 @@ public class Player : Humanoid
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
     public override bool IsPlayer() => true;
     public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p && p.GetPlayerID() == playerID);
-    public static List<Player> GetAllPlayers() => s_players;
     public long GetPlayerID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID) : 0L;
     public string GetPlayerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_playerName, "") : "";
     public override bool IsTeleporting() => m_teleporting;

@@ -64,7 +64,6 @@ public sealed class TextInput : MonoBehaviour
     private TextReceiver m_queuedSign;
     public string m_topic = "";
     private void Awake() { instance = this; }
-    public bool IsVisible() => m_queuedSign != null;
     public void RequestText(TextReceiver sign, string topic, int charLimit) { m_queuedSign = sign; m_topic = Localization.instance.Localize(topic); }
     public void OnEnter(string text)
     {
@@ -92,7 +91,6 @@ public sealed class Localization
     private readonly Dictionary<string, Dictionary<string, string>> m_translations = new Dictionary<string, Dictionary<string, string>>();
     private string m_language = "English";
     private static readonly Regex Token = new Regex(@"\$([A-Za-z0-9_]+)");
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) { m_language = language; OnLanguageChange?.Invoke(); }
     public void AddWord(string language, string key, string text)
     {

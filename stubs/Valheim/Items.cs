@@ -146,7 +146,6 @@ public sealed class ItemStand : MonoBehaviour
         public Orientation m_orientations;
         public Vector3 m_position, m_rotation;
     }
-    public Orientation m_orientation;
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
     public static GameObject GetAttachPrefab(GameObject item)
     {

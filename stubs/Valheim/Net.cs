@@ -126,7 +126,6 @@ public sealed class ZPackage
     public void Write(int value) => items.Add(value);
     public void Write(long value) => items.Add(value);
     public void Write(float value) => items.Add(value);
-    public void Write(bool value) => items.Add(value);
     public void Write(ZDOID value) => items.Add(value);
     public void Write(Vector3 value) => items.Add(value);
     private T Read<T>()
@@ -139,7 +138,6 @@ public sealed class ZPackage
     public int ReadInt() => Read<int>();
     public long ReadLong() => Read<long>();
     public float ReadSingle() => Read<float>();
-    public bool ReadBool() => Read<bool>();
     public ZDOID ReadZDOID() => Read<ZDOID>();
     public Vector3 ReadVector3() => Read<Vector3>();
 }
@@ -283,7 +281,6 @@ public sealed class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZNet.GetUID()); }
     public void Register(string name, Action<long> f) => functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => functions[name.GetStableHashCode()] = f;

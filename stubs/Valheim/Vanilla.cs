@@ -155,7 +155,7 @@ public static class GameScene
     }
 
     /// <summary>Loads the game scene: its content, ObjectDB, ZNetScene, ZNet, Game, the map, the
-    /// console, the text box and the message HUD, on flat ground above the water.</summary>
+    /// console, the text box, the message and enemy HUDs, on flat ground above the water.</summary>
     public static GameObject Load(float groundHeight = 32f)
     {
         Physics.groundHeight = groundHeight;
@@ -200,6 +200,7 @@ public static class GameScene
         main.AddComponent<Console>();
         main.AddComponent<TextInput>();
         main.AddComponent<MessageHud>();
+        main.AddComponent<EnemyHud>();
         main.SetActive(true);
         return main;
     }

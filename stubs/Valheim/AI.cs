@@ -170,7 +170,6 @@ public class MonsterAI : BaseAI
     private bool m_despawnInDay, m_eventCreature;
 
     public void SetFollowTarget(GameObject go) => m_follow = go;
-    public GameObject GetFollowTarget() => m_follow;
     public Character GetTargetCreature() => m_targetCreature;
     public void SetDespawnInDay(bool despawn) => m_despawnInDay = despawn;
     public void SetEventCreature(bool eventCreature) => m_eventCreature = eventCreature;

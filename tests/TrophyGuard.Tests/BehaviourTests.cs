@@ -24,7 +24,8 @@ namespace TrophyGuard.Tests
         private Guardian Summon(string species, float x)
         {
             player = Play.NewPlayer();
-            player.transform.position = new Vector3(x, Physics.groundHeight, 0f);
+            // These guardians stand on a line of their own, away from the other tests' players.
+            player.transform.position = new Vector3(x, Physics.groundHeight, -5000f);
             Host.Frame();
             player.UseItem(player.GetInventory(), Play.Give(player, "TG_Bottle_" + species), true);
             Assert.True(Play.Wait(() => Play.Guardians(player).Length == 1));
@@ -157,7 +158,7 @@ namespace TrophyGuard.Tests
         {
             // Passive dvergr are no friends: a hurt one ahead of the player among the characters,
             // and one in the pulse beside the player.
-            Character ahead = Place("Dverger", new Vector3(4000f, Physics.groundHeight, -8f));
+            Character ahead = Place("Dverger", new Vector3(4000f, Physics.groundHeight, -5008f));
             ahead.SetHealth(ahead.GetMaxHealth() / 2f);
             Summon("DvergerMageSupport", 4000f);
             Character beside = Place("Dverger", player.transform.position - Vector3.right);

@@ -171,7 +171,7 @@ namespace Jotunn.Managers
         {
             if (prefabs.ContainsKey(prefab.name)) return;
             prefabs[prefab.name] = prefab;
-            Register();
+            Registry.AddToScene(prefab);
         }
         internal void Register() { foreach (GameObject prefab in prefabs.Values) Registry.AddToScene(prefab); }
 
@@ -209,26 +209,31 @@ namespace Jotunn.Managers
         {
             if (items.Any(i => i.ItemPrefab.name == item.ItemPrefab.name) || (ObjectDB.instance && ObjectDB.instance.GetItemPrefab(item.ItemPrefab.name))) return false;
             items.Add(item);
-            Register();
+            Add(item);
             return true;
         }
         public bool AddStatusEffect(CustomStatusEffect effect)
         {
             if (effects.Any(e => e.StatusEffect.name == effect.StatusEffect.name)) return false;
             effects.Add(effect);
-            Register();
+            Add(effect);
             return true;
         }
+        /// <summary>Registers everything again with a new ObjectDB.</summary>
         internal void Register()
         {
+            foreach (CustomItem item in items) Add(item);
+            foreach (CustomStatusEffect effect in effects) Add(effect);
+        }
+        private static void Add(CustomItem item)
+        {
             if (!ObjectDB.instance) return;
-            foreach (CustomItem item in items)
-            {
-                if (!ObjectDB.instance.m_items.Contains(item.ItemPrefab)) ObjectDB.instance.m_items.Add(item.ItemPrefab);
-                Registry.AddToScene(item.ItemPrefab);
-            }
-            foreach (CustomStatusEffect effect in effects)
-                if (!ObjectDB.instance.m_StatusEffects.Contains(effect.StatusEffect)) ObjectDB.instance.m_StatusEffects.Add(effect.StatusEffect);
+            if (!ObjectDB.instance.m_items.Contains(item.ItemPrefab)) ObjectDB.instance.m_items.Add(item.ItemPrefab);
+            Registry.AddToScene(item.ItemPrefab);
+        }
+        private static void Add(CustomStatusEffect effect)
+        {
+            if (ObjectDB.instance && !ObjectDB.instance.m_StatusEffects.Contains(effect.StatusEffect)) ObjectDB.instance.m_StatusEffects.Add(effect.StatusEffect);
         }
     }
 
@@ -242,7 +247,7 @@ namespace Jotunn.Managers
         {
             if (creatures.Any(c => c.Prefab.name == creature.Prefab.name) || (ZNetScene.instance && ZNetScene.instance.GetPrefab(creature.Prefab.name))) return false;
             creatures.Add(creature);
-            Register();
+            Registry.AddToScene(creature.Prefab);
             return true;
         }
         internal void Register() { foreach (CustomCreature creature in creatures) Registry.AddToScene(creature.Prefab); }

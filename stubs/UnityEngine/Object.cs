@@ -93,7 +93,7 @@ namespace UnityEngine
             }
             if (value is IDictionary dictionary)
             {
-                IDictionary copy = (IDictionary)Activator.CreateInstance(value.GetType(), dictionary is Dictionary<string, string> d ? new object[] { d.Comparer } : new object[0]); map[value] = copy;
+                IDictionary copy = (IDictionary)Activator.CreateInstance(value.GetType()); map[value] = copy;
                 foreach (DictionaryEntry entry in dictionary) copy[entry.Key] = Element(entry.Value, map);
                 return copy;
             }

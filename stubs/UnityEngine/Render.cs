@@ -29,7 +29,18 @@ namespace UnityEngine
         private Color[] pixels;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" }; for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = Color.white; return t; } }
+        private static Texture2D white;
+        /// <summary>One shared plain white texture, made on first use.</summary>
+        public static Texture2D whiteTexture
+        {
+            get
+            {
+                if (white) return white;
+                white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
+                for (int i = 0; i < white.pixels.Length; i++) white.pixels[i] = Color.white;
+                return white;
+            }
+        }
         public Color GetPixel(int x, int y) => pixels[Math.Max(0, Math.Min(height - 1, y)) * width + Math.Max(0, Math.Min(width - 1, x))];
         public void SetPixels(Color[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("SetPixels size"); pixels = (Color[])colors.Clone(); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }

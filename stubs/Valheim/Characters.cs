@@ -150,7 +150,7 @@ public class Humanoid : Character
     public RandomItem[] m_randomItems = new RandomItem[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public ItemDrop m_unarmedWeapon;
-    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    protected Inventory m_inventory;
     protected Attack m_currentAttack;
     protected ItemDrop.ItemData m_rightItem;
     private float m_lastAttackTime = float.NegativeInfinity;

@@ -163,7 +163,7 @@ public abstract class Breakable : MonoBehaviour
     protected void Hit(HitData hit)
     {
         m_health -= hit.m_damage.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe;
-        if (m_health <= 0f) { if (ZNetScene.instance && GetComponent<ZNetView>()) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject); }
+        if (m_health <= 0f) { if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject); }
     }
 }
 public sealed class WearNTear : Breakable, IDestructible { [MethodImpl(MethodImplOptions.NoInlining)] public void Damage(HitData hit) => Hit(hit); }

@@ -111,6 +111,7 @@ public sealed class ZDOMan
     }
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
+    internal ICollection<ZDO> Objects => m_objectsByID.Values;
     /// <summary>Every peer here shares this one object table, so a forced send has nothing left to move.</summary>
     public void ForceSendZDO(long peerID, ZDOID id) { }
 }
@@ -329,8 +330,7 @@ public sealed class ZNetScene : MonoBehaviour
                 m_instances.Remove(pair.Key);
                 if (pair.Value) UnityEngine.Object.Destroy(pair.Value.gameObject);
             }
-        var objects = (Dictionary<ZDOID, ZDO>)typeof(ZDOMan).GetField("m_objectsByID", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ZDOMan.instance);
-        foreach (ZDO zdo in objects.Values.ToArray())
+        foreach (ZDO zdo in ZDOMan.instance.Objects.ToArray())
         {
             if (m_instances.ContainsKey(zdo)) continue;
             GameObject prefab = GetPrefab(zdo.GetPrefab());

@@ -100,9 +100,7 @@ namespace TrophyGuard.Tests
             Assert.Equal(Quaternion.Euler(0f, 0f, -theirs.transform.eulerAngles.y) * Vector3.up, pin.m_uiElement.localRotation * Vector3.up);
 
             Play.Give(player, "BlobVial");
-            ZInput.SetKey(KeyCode.LeftAlt, true);
-            try { Assert.True(theirs.Interact(player, false, false)); }
-            finally { ZInput.SetKey(KeyCode.LeftAlt, false); }
+            Assert.True(Play.Interact(player, theirs, KeyCode.LeftAlt));
             Assert.True(Play.Wait(() => !map.m_pins.Contains(pin) && Play.Guardians(other).Length == 0));
             Assert.NotNull(Pin(mine));
         }

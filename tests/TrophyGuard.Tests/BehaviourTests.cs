@@ -27,10 +27,9 @@ namespace TrophyGuard.Tests
             // These guardians stand on a line of their own, away from the other tests' players.
             player.transform.position = new Vector3(x, Physics.groundHeight, -5000f);
             Host.Frame();
-            player.UseItem(player.GetInventory(), Play.Give(player, "TG_Bottle_" + species), true);
-            Assert.True(Play.Wait(() => Play.Guardians(player).Length == 1));
-            placed.Add(Play.Guardians(player)[0].gameObject);
-            return Play.Guardians(player)[0];
+            Guardian guardian = Play.Summon(player, species);
+            placed.Add(guardian.gameObject);
+            return guardian;
         }
 
         /// <summary>A vanilla body; a still one has its AI switched off, so it neither moves nor fights.</summary>
@@ -46,9 +45,7 @@ namespace TrophyGuard.Tests
 
         private void Command(Guardian guardian, KeyCode key, Order order)
         {
-            ZInput.SetKey(key, true);
-            try { Assert.True(guardian.Interact(player, false, false)); }
-            finally { ZInput.SetKey(key, false); }
+            Assert.True(Play.Interact(player, guardian, key));
             Assert.True(Play.Wait(() => guardian.Mode == order));
         }
 

@@ -11,13 +11,6 @@ namespace TrophyGuard.Tests
     {
         public CaptureTests() => World.Start();
 
-        private static bool Capture(Player player, Guardian guardian)
-        {
-            ZInput.SetKey(KeyCode.LeftAlt, true);
-            try { return guardian.Interact(player, false, false); }
-            finally { ZInput.SetKey(KeyCode.LeftAlt, false); }
-        }
-
         private static ItemDrop.ItemData Resting(Player player) => player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name.StartsWith("TG_Resting_"));
 
         [Fact]
@@ -25,14 +18,14 @@ namespace TrophyGuard.Tests
         {
             Player player = Play.NewPlayer("Halla");
             Guardian guardian = Play.Summon(player, "Wolf");
-            Capture(player, guardian);
+            Play.Interact(player, guardian, KeyCode.LeftAlt);
             Assert.True(Play.Shown("tg_need_vial"));
             Play.Give(player, "BlobVial", 3);
             guardian.Character.Damage(new HitData { m_damage = { m_blunt = 4f } });
-            Capture(player, guardian);
+            Play.Interact(player, guardian, KeyCode.LeftAlt);
             Assert.True(Play.Wait(() => Play.Shown("tg_combat") && player.GetInventory().CountItems("BlobVial") == 3));
             Assert.True(Play.Wait(() => guardian.CanBottle()));
-            Capture(player, guardian);
+            Play.Interact(player, guardian, KeyCode.LeftAlt);
             Assert.True(Play.Wait(() => Resting(player) != null && Play.Shown("tg_stored")));
             Assert.Equal(2, player.GetInventory().CountItems("BlobVial"));
             Assert.True(Play.Wait(() => Play.Guardians(player).Length == 0));
@@ -53,7 +46,7 @@ namespace TrophyGuard.Tests
             Assert.True(Play.Wait(() => guardian.CanBottle()));
             Play.Give(player, "BlobVial");
             guardian.GetComponent<ZNetView>().GetZDO().Set(Guardian.NameKey, "Grum");
-            Capture(player, guardian);
+            Play.Interact(player, guardian, KeyCode.LeftAlt);
             Assert.True(Play.Wait(() => Resting(player) != null));
             ItemDrop.ItemData bottle = Resting(player), copy = bottle.Clone();
             BottleState state = BottleState.Decode(bottle.m_customData[BottleState.ItemKey]);

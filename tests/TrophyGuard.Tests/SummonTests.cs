@@ -61,9 +61,7 @@ namespace TrophyGuard.Tests
             string Hover() => guardian.Character.GetHoverText();
             void Use(KeyCode key, Order order, int radius)
             {
-                if (key != KeyCode.None) ZInput.SetKey(key, true);
-                try { Assert.True(guardian.Interact(player, false, false)); }
-                finally { ZInput.SetKey(key, false); }
+                Assert.True(Play.Interact(player, guardian, key));
                 Assert.True(Play.Wait(() => guardian.Mode == order && guardian.Radius == radius));
             }
             Assert.Contains(Texts.T("tg_follow"), Hover());

@@ -61,6 +61,14 @@ namespace TrophyGuard.Tests
             return Guardians(player)[0];
         }
 
+        /// <summary>Uses the guardian with a key held, as the player would (None: plain Use).</summary>
+        internal static bool Interact(Player player, Guardian guardian, KeyCode key = KeyCode.None)
+        {
+            if (key != KeyCode.None) ZInput.SetKey(key, true);
+            try { return guardian.Interact(player, false, false); }
+            finally { ZInput.SetKey(key, false); }
+        }
+
         internal static Guardian[] Guardians(Player owner) =>
             Character.GetAllCharacters().Select(c => c.GetComponent<Guardian>()).Where(g => g && g.Owner == owner.GetPlayerID()).ToArray();
 

@@ -126,7 +126,7 @@ namespace TrophyGuard
             ZDO zdo = ZDOMan.instance.GetZDO(target);
             // A creature already recorded as captured counts as gone even while its object still
             // exists, so one creature never yields two bottles.
-            if (zdo == null || zdo.GetBool("ixnora.tg.v1.stored") || CapturedSources.ContainsKey(source))
+            if (zdo == null || zdo.GetBool("ixnora.tg.v1.stored") || CapturedSources.ContainsKey(Source(target)))
             { CaptureResult(sender, owner, nonce, species, "gone"); return; }
             if (!CanUse(zdo.GetLong("ixnora.tg.v1.owner", 0L), owner) || zdo.GetPrefab() != Catalog.Find(species).CreatureHash)
             { CaptureResult(sender, owner, nonce, species, "denied"); return; }

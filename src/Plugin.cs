@@ -23,6 +23,7 @@ namespace TrophyGuard
     internal static ConfigEntry<string> EmptyBottle;
     private Harmony harmony;
     private bool reported;
+    private EventHandler<ConfigurationSynchronizationEventArgs> synchronized;
 
     internal static void Info(string text) => Instance.Logger.LogInfo(text);
     internal static void Warn(string text) => Instance.Logger.LogWarning(text);
@@ -44,7 +45,7 @@ namespace TrophyGuard
       CreatureManager.OnVanillaCreaturesAvailable += Catalog.RegisterCreatures;
       // Any local or synced config change invalidates the catalog so recipes rebuild.
       Config.SettingChanged += (_, __) => Catalog.Invalidate();
-      SynchronizationManager.OnConfigurationSynchronized +=
+      SynchronizationManager.OnConfigurationSynchronized += synchronized =
         (_, __) => Catalog.Invalidate();
       harmony = new Harmony(Guid);
       harmony.PatchAll(typeof(Plugin).Assembly);
@@ -86,6 +87,7 @@ namespace TrophyGuard
       Texts.Unregister();
       PrefabManager.OnVanillaPrefabsAvailable -= Catalog.RegisterItems;
       CreatureManager.OnVanillaCreaturesAvailable -= Catalog.RegisterCreatures;
+      SynchronizationManager.OnConfigurationSynchronized -= synchronized;
       harmony?.UnpatchSelf();
     }
 

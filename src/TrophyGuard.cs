@@ -153,8 +153,8 @@ namespace TrophyGuard
         private static float retryAt;
         /// <summary>
         /// Per-character client state. Write is the single outstanding journal append, and no new
-        /// mutation starts until it finishes. Failed latches after a load or replay error, and the
-        /// store then stays disabled for the session.
+        /// mutation starts until it finishes. Failed latches after a load, write or replay error, and
+        /// the store then stays disabled for the session.
         /// </summary>
         private sealed class Store
         {
@@ -191,7 +191,7 @@ namespace TrophyGuard
                 // gate stays closed.
                 if (!Current.Write.IsCompleted) return false;
                 try { Current.Write.GetAwaiter().GetResult(); }
-                catch (Exception error) { Current.Notice = null; Plugin.Warn("Client journal write failed; no new inventory mutation: " + error); }
+                catch (Exception error) { Current.Notice = null; Current.Failed = true; Plugin.Warn("Client journal write failed; no new inventory mutation: " + error); return false; }
                 Current.Write = null;
             }
             try

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using TrophyGuard.Example;
 using UnityEngine;
@@ -33,6 +34,24 @@ namespace TrophyGuard.Tests
             Assert.True(Play.Shown("tg_position"));
             Host.Frame(5);
             Assert.Same(bottle, player.GetInventory().GetAllItems().Single());
+            Assert.Empty(Play.Guardians(player));
+        }
+
+        [Fact]
+        public void AFailedJournalWriteStopsLaterSummons()
+        {
+            Player player = Play.NewPlayer();
+            ItemDrop.ItemData bottles = Play.Give(player, "TG_Bottle_Greydwarf", 2);
+            string blocker = Path.Combine(World.ConfigPath, "TrophyGuard", "client-" + player.GetPlayerID() + ".txt.tmp");
+            Directory.CreateDirectory(blocker);
+            player.UseItem(player.GetInventory(), bottles, true);
+            Assert.True(Play.Wait(() => World.Log.Any(l => l.Contains("Client journal write failed"))));
+            Directory.Delete(blocker);
+            MessageHud.instance.m_shown.Clear();
+            player.UseItem(player.GetInventory(), bottles, true);
+            Assert.True(Play.Shown("tg_journal"));
+            Host.Frame(20);
+            Assert.Equal(2, player.GetInventory().CountItems("TG_Bottle_Greydwarf"));
             Assert.Empty(Play.Guardians(player));
         }
 

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TrophyGuard.Tests
 {
-    /// <summary>Jobs 10 and 11: allies use each other's guardians, and the minimap shows them.</summary>
+    /// <summary>Allies use each other's guardians, and the minimap shows them.</summary>
     [Collection("world")]
     public sealed class AllyTests : IDisposable
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TrophyGuard.Tests
 {
-    /// <summary>Job 12: guardians left to the game's frame loop, each test far from the others.</summary>
+    /// <summary>Guardians left to the game's frame loop, each test far from the others.</summary>
     [Collection("world")]
     public sealed class BehaviourTests : IDisposable
     {

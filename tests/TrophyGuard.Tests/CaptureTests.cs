@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TrophyGuard.Tests
 {
-    /// <summary>Jobs 8 and 9: capture a guardian into a resting bottle and release it again.</summary>
+    /// <summary>Capture a guardian into a resting bottle and release it again.</summary>
     [Collection("world")]
     public sealed class CaptureTests
     {

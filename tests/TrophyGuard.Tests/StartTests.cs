@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TrophyGuard.Tests
 {
-    /// <summary>Jobs 1 to 5, from the start as the example joins the plug-in to the game.</summary>
+    /// <summary>From the start, as the example joins the plug-in to the game.</summary>
     [Collection("world")]
     public sealed class StartTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TrophyGuard.Tests
 {
-    /// <summary>Jobs 6 and 7: summon from a bottle and command the guardian, as the player would.</summary>
+    /// <summary>Summon from a bottle and command the guardian, as the player would.</summary>
     [Collection("world")]
     public sealed class SummonTests
     {

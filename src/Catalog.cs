@@ -261,7 +261,7 @@ internal static class Catalog {
 
       // The copy keeps 20% of the original health. The same 0.2 factor is applied to attack force,
       // heals, shields and buffs below.
-      character.m_health *= 0.2F;
+      character.m_health *= Rules.StatFactor;
       prefab.transform.localScale *= species.Scale;
       // Meadows and BlackForest bodies keep their original swim depth. Every other biome scales it
       // with the body, so a 0.5-scale seal swims at half depth.
@@ -396,7 +396,7 @@ internal static class Catalog {
         ItemDrop.ItemData.SharedData weapon = weaponItem.ItemDrop.m_itemData.m_shared;
         weapon.m_aiAttackRange *= species.Scale;
         weapon.m_aiAttackRangeMin *= species.Scale;
-        weapon.m_attackForce *= 0.2F;
+        weapon.m_attackForce *= Rules.StatFactor;
         ScaleAttack(weapon.m_attack, species.Scale);
         ScaleAttack(weapon.m_secondaryAttack, species.Scale);
         // Projectiles are only cloned and scaled for Mountain and later biomes. Meadows,
@@ -440,13 +440,13 @@ internal static class Catalog {
             // The cached name hash is reset to 0 so the clone gets a hash computed from its new
             // name instead of reusing the original's.
             AccessTools.Field(typeof(StatusEffect), "m_nameHash").SetValue(value, 0);
-            value.m_healthPerTick *= 0.2F;
-            value.m_healthUpFront *= 0.2F;
-            value.m_healthOverTime *= 0.2F;
+            value.m_healthPerTick *= Rules.StatFactor;
+            value.m_healthUpFront *= Rules.StatFactor;
+            value.m_healthOverTime *= Rules.StatFactor;
             // The regen bonus is scaled, not the multiplier itself. For example, 1.5 becomes 1 +
             // 0.5 × 0.2 = 1.1.
             value.m_healthRegenMultiplier =
-              1F + ((value.m_healthRegenMultiplier - 1F) * 0.2F);
+              1F + ((value.m_healthRegenMultiplier - 1F) * Rules.StatFactor);
             if (!ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(value, false))) {
               throw new InvalidOperationException("Shaman healing registration failed");
             }
@@ -462,9 +462,9 @@ internal static class Catalog {
             shield = UnityEngine.Object.Instantiate(shaderShield);
             shield.name = ShieldName;
             AccessTools.Field(typeof(StatusEffect), "m_nameHash").SetValue(shield, 0);
-            shield.m_absorbDamage *= 0.2F;
-            shield.m_absorbDamageWorldLevel *= 0.2F;
-            shield.m_absorbDamagePerSkillLevel *= 0.2F;
+            shield.m_absorbDamage *= Rules.StatFactor;
+            shield.m_absorbDamageWorldLevel *= Rules.StatFactor;
+            shield.m_absorbDamagePerSkillLevel *= Rules.StatFactor;
             if (!ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(shield, false))) {
               throw new InvalidOperationException("Shaman shield registration failed");
             }
@@ -620,12 +620,11 @@ internal static class Catalog {
     SE_Stats clone = UnityEngine.Object.Instantiate(heal);
     clone.name = name;
     AccessTools.Field(typeof(StatusEffect), "m_nameHash").SetValue(clone, 0);
-    float percent = 0.2F;
-    clone.m_healthPerTick *= percent;
-    clone.m_healthUpFront *= percent;
-    clone.m_healthOverTime *= percent;
-    clone.m_healthRegenMultiplier = 1 + ((clone.m_healthRegenMultiplier - 1) * percent);
-    clone.m_damageModifier = 1 + ((clone.m_damageModifier - 1) * percent);
+    clone.m_healthPerTick *= Rules.StatFactor;
+    clone.m_healthUpFront *= Rules.StatFactor;
+    clone.m_healthOverTime *= Rules.StatFactor;
+    clone.m_healthRegenMultiplier = 1 + ((clone.m_healthRegenMultiplier - 1) * Rules.StatFactor);
+    clone.m_damageModifier = 1 + ((clone.m_damageModifier - 1) * Rules.StatFactor);
     if (name == DvergrBuffName) {
       clone.m_name = "$tg_dvergr_blessing";
       clone.m_tooltip = "";

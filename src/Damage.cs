@@ -15,7 +15,7 @@ namespace TrophyGuard
     private static void Postfix(Humanoid ___m_character, HitData hitData)
     {
       if (!___m_character || !___m_character.GetComponent<Guardian>()) return;
-      hitData.m_damage.Modify(0.2f);
+      hitData.m_damage.Modify(Rules.StatFactor);
       hitData.m_damage.m_chop = 0f;
       hitData.m_damage.m_pickaxe = 0f;
     }

@@ -530,7 +530,7 @@ namespace TrophyGuard
             __instance.m_hitSame = true;
             __instance.m_damage.Modify(Rules.AreaDamageFactor(
                 __instance.m_useAttackSettings, hitData != null));
-            __instance.m_damagePerLevel.Modify(0.2f);
+            __instance.m_damagePerLevel.Modify(Rules.StatFactor);
             if (supportPulse)
             {
                 // Support pulses do no damage or knockback and only apply their status, with no

@@ -143,7 +143,7 @@ namespace TrophyGuard
             }
             // An invalid position wins over the limit check, even when the owner is already at the
             // limit.
-            return validPosition ? (live >= 9 ? "limit" : null) : "position";
+            return validPosition ? (live >= Rules.Limit ? "limit" : null) : "position";
         }
     }
     internal struct GuardianRecord { internal long Owner, Requester; internal string Request; internal bool Alive; }

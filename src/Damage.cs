@@ -34,7 +34,7 @@ namespace TrophyGuard
       if (attacker && attacker.GetComponent<Guardian>()) return true;
       return Guardian.KnownIds.Contains(hit.m_attacker)
         || (ZDOMan.instance?.GetZDO(hit.m_attacker)?
-          .GetLong("ixnora.tg.v1.owner", 0L) ?? 0L) != 0L;
+          .GetLong(Guardian.OwnerKey, 0L) ?? 0L) != 0L;
     }
   }
 

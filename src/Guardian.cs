@@ -135,10 +135,10 @@ namespace TrophyGuard
             Character = GetComponent<Character>();
             if (!View || !View.IsValid()) return;
             KnownIds.Add(View.GetZDO().m_uid);
-            View.Register<ZPackage>("TG_Apply_v1", Apply);
-            View.Register<string, long>("TG_PrepareCapture_v1",
+            View.Register<ZPackage>(Network.ApplyRpc, Apply);
+            View.Register<string, long>(Network.PrepareRpc,
                 (sender, nonce, owner) => Network.Prepare(this, sender, nonce, owner));
-            View.Register<string>("TG_CancelCapture_v1", (sender, nonce) =>
+            View.Register<string>(Network.CancelRpc, (sender, nonce) =>
             {
                 // A cancel applies only from the server, on the owner, and only when it names the
                 // nonce now set, so an old cancel cannot clear a newer capture.

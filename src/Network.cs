@@ -86,7 +86,7 @@ namespace TrophyGuard
         private static void DestroyStored(ZDO zdo)
         {
             if (zdo == null) return;
-            zdo.Set("ixnora.tg.v1.stored", true);
+            zdo.Set(Guardian.StoredKey, true);
             nextMapScan = 0f;
             zdo.SetOwner(ZNet.GetUID());
             ZDOMan.instance.DestroyZDO(zdo);
@@ -94,7 +94,7 @@ namespace TrophyGuard
         private static void CancelCapture(ZDO zdo, string nonce)
         {
             if (zdo == null) return;
-            if (zdo.GetString("ixnora.tg.v1.capture", "") == nonce) zdo.Set("ixnora.tg.v1.capture", "");
+            if (zdo.GetString(Guardian.CaptureKey, "") == nonce) zdo.Set(Guardian.CaptureKey, "");
             long owner = zdo.GetOwner();
             if (owner != 0) registered.InvokeRoutedRPC(owner, zdo.m_uid, CancelRpc, nonce);
         }
@@ -126,9 +126,9 @@ namespace TrophyGuard
             ZDO zdo = ZDOMan.instance.GetZDO(target);
             // A creature already recorded as captured counts as gone even while its object still
             // exists, so one creature never yields two bottles.
-            if (zdo == null || zdo.GetBool("ixnora.tg.v1.stored") || CapturedSources.ContainsKey(Source(target)))
+            if (zdo == null || zdo.GetBool(Guardian.StoredKey) || CapturedSources.ContainsKey(Source(target)))
             { CaptureResult(sender, owner, nonce, species, "gone"); return; }
-            if (!CanUse(zdo.GetLong("ixnora.tg.v1.owner", 0L), owner) || zdo.GetPrefab() != Catalog.Find(species).CreatureHash)
+            if (!CanUse(zdo.GetLong(Guardian.OwnerKey, 0L), owner) || zdo.GetPrefab() != Catalog.Find(species).CreatureHash)
             { CaptureResult(sender, owner, nonce, species, "denied"); return; }
             if (Vector3.Distance(character.GetPosition(), zdo.GetPosition()) > 5f)
             { CaptureResult(sender, owner, nonce, species, "position"); return; }
@@ -161,11 +161,11 @@ namespace TrophyGuard
             ZDO zdo = guardian.View.GetZDO();
             // The capture mark lets other code refuse orders to this creature; stopping it keeps
             // it within reach while the server commits.
-            if (result == "stored") { zdo.Set("ixnora.tg.v1.capture", nonce); guardian.Ai.StopMoving(); }
+            if (result == "stored") { zdo.Set(Guardian.CaptureKey, nonce); guardian.Ai.StopMoving(); }
             var packet = new ZPackage();
             packet.Write(nonce); packet.Write(zdo.m_uid); packet.Write(result);
             packet.Write(guardian.Character.GetHealthPercentage());
-            packet.Write(zdo.GetString("ixnora.tg.v1.name", ""));
+            packet.Write(zdo.GetString(Guardian.NameKey, ""));
             registered.InvokeRoutedRPC(Server, PreparedRpc, packet);
         }
         private static void Prepared(long sender, ZPackage packet)
@@ -198,14 +198,14 @@ namespace TrophyGuard
             if (!Rules.Finite(health) || health <= 0f || health > 1f) { CancelCapture(zdo, nonce); return; }
             // Ownership and alliances are checked again because they may have changed while the
             // prepare round trip was in flight.
-            if (!CanUse(zdo.GetLong("ixnora.tg.v1.owner", 0L), probe.Owner))
+            if (!CanUse(zdo.GetLong(Guardian.OwnerKey, 0L), probe.Owner))
             { CancelCapture(zdo, nonce); CaptureResult(probe.Sender, probe.Owner, nonce, probe.Species, "denied"); return; }
             // The mark is set on the server copy too, so orders are refused while the journal
             // write runs.
-            zdo.Set("ixnora.tg.v1.capture", nonce);
+            zdo.Set(Guardian.CaptureKey, nonce);
             BottleState bottle = new BottleState(Guid.NewGuid().ToString("N"), probe.Species,
-                Rules.CleanName(name), zdo.GetLong("ixnora.tg.v1.owner", 0L), world, health,
-                DateTime.UtcNow.Ticks, id.UserID, id.ID, Rules.CleanName(zdo.GetString("ixnora.tg.v1.ownerName", "")), probe.Owner, 2);
+                Rules.CleanName(name), zdo.GetLong(Guardian.OwnerKey, 0L), world, health,
+                DateTime.UtcNow.Ticks, id.UserID, id.ID, Rules.CleanName(zdo.GetString(Guardian.OwnerNameKey, "")), probe.Owner, 2);
             // The creature is only passed along; it is destroyed in CompleteWrites after the
             // receipt is on disk, so a failed write leaves it alive.
             CaptureResult(probe.Sender, probe.Owner, nonce, probe.Species, "stored:" + bottle.Encode(), zdo);
@@ -232,7 +232,7 @@ namespace TrophyGuard
         internal static void RecoverGuardian(Guardian guardian)
         {
             if (Server != 0 && registered != null) registered.InvokeRoutedRPC(Server, RecoverRpc,
-                guardian.View.GetZDO().m_uid, guardian.View.GetZDO().GetString("ixnora.tg.v1.capture", ""));
+                guardian.View.GetZDO().m_uid, guardian.View.GetZDO().GetString(Guardian.CaptureKey, ""));
         }
         private static void Recover(long sender, ZDOID id, string nonce)
         {
@@ -440,11 +440,11 @@ namespace TrophyGuard
                 // summoning an ally's bottle does not take it over.
                 long originalOwner = resting?.Owner ?? owner;
                 // The scan goes over every loaded object, matching by the owner key.
-                IEnumerable<GuardianRecord> owned = Objects(ZDOMan.instance).Values.Where(z => z.GetLong("ixnora.tg.v1.owner", 0L) == originalOwner)
-                    .Select(z => new GuardianRecord { Owner = z.GetLong("ixnora.tg.v1.owner", 0L),
-                        Requester = z.GetLong("ixnora.tg.v1.requester", z.GetLong("ixnora.tg.v1.owner", 0L)),
-                        Request = z.GetString("ixnora.tg.v1.request", ""),
-                        Alive = !z.GetBool("ixnora.tg.v1.stored", false) && z.GetFloat(ZDOVars.s_health, 1f) > 0f });
+                IEnumerable<GuardianRecord> owned = Objects(ZDOMan.instance).Values.Where(z => z.GetLong(Guardian.OwnerKey, 0L) == originalOwner)
+                    .Select(z => new GuardianRecord { Owner = z.GetLong(Guardian.OwnerKey, 0L),
+                        Requester = z.GetLong(Guardian.RequesterKey, z.GetLong(Guardian.OwnerKey, 0L)),
+                        Request = z.GetString(Guardian.RequestKey, ""),
+                        Alive = !z.GetBool(Guardian.StoredKey, false) && z.GetFloat(ZDOVars.s_health, 1f) > 0f });
                 bool validPosition = Rules.Finite(position.x) && Rules.Finite(position.y) && Rules.Finite(position.z)
                     && Vector3.Distance(characterZdo.GetPosition(), position) <= 8f;
                 // An existing outcome, such as an earlier spawn with this nonce or a rejected
@@ -455,7 +455,7 @@ namespace TrophyGuard
                 created = ZDOMan.instance.CreateNewZDO(position, prefab);
                 created.Persistent = true; created.SetPrefab(prefab); created.SetType(ZDO.ObjectType.Prioritized);
                 created.SetRotation(Quaternion.identity);
-                created.Set("ixnora.tg.v1.owner", originalOwner);
+                created.Set(Guardian.OwnerKey, originalOwner);
                 string resolvedName = resting?.OwnerName ?? "";
                 // The requester's own name comes from the peer; for someone else's bottle it comes
                 // from the bottle, then from the online player, then from the raw id.
@@ -465,14 +465,14 @@ namespace TrophyGuard
                     Player ownerPlayer = Player.GetPlayer(originalOwner);
                     resolvedName = ownerPlayer ? Rules.CleanName(ownerPlayer.GetPlayerName()) : originalOwner.ToString(CultureInfo.InvariantCulture);
                 }
-                created.Set("ixnora.tg.v1.ownerName", resolvedName);
-                created.Set("ixnora.tg.v1.requester", owner);
-                created.Set("ixnora.tg.v1.request", nonce);
-                created.Set("ixnora.tg.v1.order", 0);
-                created.Set("ixnora.tg.v1.center", position);
-                created.Set("ixnora.tg.v1.radius", 2);
-                created.Set("ixnora.tg.v1.follow", characterZdo.m_uid);
-                created.Set("ixnora.tg.v1.followPlayer", owner);
+                created.Set(Guardian.OwnerNameKey, resolvedName);
+                created.Set(Guardian.RequesterKey, owner);
+                created.Set(Guardian.RequestKey, nonce);
+                created.Set(Guardian.OrderKey, 0);
+                created.Set(Guardian.CenterKey, position);
+                created.Set(Guardian.RadiusKey, 2);
+                created.Set(Guardian.FollowKey, characterZdo.m_uid);
+                created.Set(Guardian.FollowPlayerKey, owner);
                 created.Set(ZDOVars.s_tamed, true);
                 created.Set(ZDOVars.s_level, 1);
                 float maxHealth = species.Creature.GetComponent<Character>().m_health;
@@ -480,7 +480,7 @@ namespace TrophyGuard
                 // Health is the species maximum scaled by the stored fraction at the current time;
                 // a fresh summon starts at full, e.g. 200 max times 0.5 gives 100.
                 created.Set(ZDOVars.s_health, maxHealth * (resting?.HealthAt(DateTime.UtcNow.Ticks) ?? 1f));
-                if (resting != null) created.Set("ixnora.tg.v1.name", resting.Name);
+                if (resting != null) created.Set(Guardian.NameKey, resting.Name);
                 nextMapScan = 0f;
                 BeginCommit(sender, owner, nonce, speciesId, "ok", created, resting?.Token ?? "");
             }
@@ -506,8 +506,8 @@ namespace TrophyGuard
             ZDO zdo = ZDOMan.instance.GetZDO(target);
             // Orders are refused for bottled or capture-marked creatures, beyond 5 units, or when
             // the caller is dead.
-            if (zdo == null || !CanUse(zdo.GetLong("ixnora.tg.v1.owner", 0L), owner) || zdo.GetBool("ixnora.tg.v1.stored") ||
-                zdo.GetString("ixnora.tg.v1.capture", "").Length > 0 || Vector3.Distance(character.GetPosition(), zdo.GetPosition()) > 5f ||
+            if (zdo == null || !CanUse(zdo.GetLong(Guardian.OwnerKey, 0L), owner) || zdo.GetBool(Guardian.StoredKey) ||
+                zdo.GetString(Guardian.CaptureKey, "").Length > 0 || Vector3.Distance(character.GetPosition(), zdo.GetPosition()) > 5f ||
                 character.GetFloat(ZDOVars.s_health, 1f) <= 0f) return;
             var packet = new ZPackage();
             packet.Write(owner); packet.Write(character.m_uid); packet.Write(action);
@@ -636,14 +636,14 @@ namespace TrophyGuard
             if (alliances != null) { ZPackage changed = AlliesPacket(knownRevision); if (changed != null) registered.InvokeRoutedRPC(sender, AlliesRpc, changed); }
             // The full object scan runs at most every 3 seconds, or sooner once nextMapScan is
             // reset; the cached list is filtered on each request.
-            if (Time.unscaledTime >= nextMapScan) { nextMapScan = Time.unscaledTime + 3f; mapGuardians = Objects(ZDOMan.instance).Values.Where(z => z.GetLong("ixnora.tg.v1.owner",0L) != 0).ToArray(); }
+            if (Time.unscaledTime >= nextMapScan) { nextMapScan = Time.unscaledTime + 3f; mapGuardians = Objects(ZDOMan.instance).Values.Where(z => z.GetLong(Guardian.OwnerKey,0L) != 0).ToArray(); }
             // A cached object is kept only while it is still the live instance for its id, so
             // destroyed objects drop out before the next scan.
-            ZDO[] owned = mapGuardians.Where(z => ZDOMan.instance.GetZDO(z.m_uid) == z && !z.GetBool("ixnora.tg.v1.stored") && z.GetFloat(ZDOVars.s_health,1f) > 0f && CanUse(z.GetLong("ixnora.tg.v1.owner",0L),actor)).ToArray();
+            ZDO[] owned = mapGuardians.Where(z => ZDOMan.instance.GetZDO(z.m_uid) == z && !z.GetBool(Guardian.StoredKey) && z.GetFloat(ZDOVars.s_health,1f) > 0f && CanUse(z.GetLong(Guardian.OwnerKey,0L),actor)).ToArray();
             var packet = new ZPackage(); packet.Write(world); packet.Write(actor); packet.Write(owned.Length);
             foreach (ZDO guardian in owned)
-            { packet.Write(guardian.m_uid); packet.Write(guardian.GetLong("ixnora.tg.v1.owner",0L)); packet.Write(guardian.GetPosition());
-              packet.Write(Rules.CleanName(guardian.GetString("ixnora.tg.v1.name",""))); packet.Write(Catalog.FromPrefab(guardian.GetPrefab())?.Id ?? ""); }
+            { packet.Write(guardian.m_uid); packet.Write(guardian.GetLong(Guardian.OwnerKey,0L)); packet.Write(guardian.GetPosition());
+              packet.Write(Rules.CleanName(guardian.GetString(Guardian.NameKey,""))); packet.Write(Catalog.FromPrefab(guardian.GetPrefab())?.Id ?? ""); }
             registered.InvokeRoutedRPC(sender, StatusReplyRpc, packet);
         }
         private static void StatusReply(long sender, ZPackage packet)

@@ -188,7 +188,7 @@ namespace TrophyGuard
         // Dead, invalid or stored guardians lose their pin but keep their marker until the next
         // snapshot.
         if (guardian && (!guardian.Valid || guardian.Character.IsDead()
-          || guardian.View.GetZDO().GetBool("ixnora.tg.v1.stored", false)))
+          || guardian.View.GetZDO().GetBool(Guardian.StoredKey, false)))
         {
           if (marker.Pin != null) map.RemovePin(marker.Pin);
           marker.Pin = null;

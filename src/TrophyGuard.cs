@@ -250,7 +250,7 @@ namespace TrophyGuard
             string payload = "";
             if (item.m_dropPrefab.name == species.RestingName)
             {
-                if (!item.m_customData.TryGetValue("TrophyGuard.resting", out payload)) { Texts.Say("tg_invalid_bottle"); return; }
+                if (!item.m_customData.TryGetValue(BottleState.ItemKey, out payload)) { Texts.Say("tg_invalid_bottle"); return; }
                 BottleState state;
                 try { state = BottleState.Decode(payload); } catch (InvalidDataException) { Texts.Say("tg_invalid_bottle"); return; }
                 // A resting bottle is bound to the world and species it was captured in.
@@ -289,8 +289,8 @@ namespace TrophyGuard
             // answers.
             retryAt = Time.unscaledTime + 5f;
             OperationTicket ticket; if (!TryPending(out ticket)) return;
-            if (ticket.Capture) ZRoutedRpc.instance.InvokeRoutedRPC(Network.Server, "TG_Capture_v1", ticket.Nonce, ticket.Species, ticket.Payload);
-            else ZRoutedRpc.instance.InvokeRoutedRPC(Network.Server, "TG_Summon_v2", ticket.Nonce, ticket.Species, new Vector3(ticket.X, ticket.Y, ticket.Z), ticket.Payload);
+            if (ticket.Capture) ZRoutedRpc.instance.InvokeRoutedRPC(Network.Server, Network.CaptureRpc, ticket.Nonce, ticket.Species, ticket.Payload);
+            else ZRoutedRpc.instance.InvokeRoutedRPC(Network.Server, Network.SpawnRpc, ticket.Nonce, ticket.Species, new Vector3(ticket.X, ticket.Y, ticket.Z), ticket.Payload);
         }
         internal static void Reply(long sender, string nonce, string code)
         {
@@ -364,7 +364,7 @@ namespace TrophyGuard
             /// </summary>
             private ItemDrop.ItemData Find(OperationTicket ticket) { return inventory.GetAllItems().FirstOrDefault(i => i.m_stack > 0 && (
                 ticket.Capture ? i.m_dropPrefab && i.m_dropPrefab.name == ticket.Vial :
-                Catalog.FromItem(i)?.Id == ticket.Species && (ticket.Payload.Length > 0 ? (i.m_customData.TryGetValue("TrophyGuard.resting", out string stored) && stored == ticket.Payload) : i.m_dropPrefab.name == Catalog.Find(ticket.Species).BottleName))); }
+                Catalog.FromItem(i)?.Id == ticket.Species && (ticket.Payload.Length > 0 ? (i.m_customData.TryGetValue(BottleState.ItemKey, out string stored) && stored == ticket.Payload) : i.m_dropPrefab.name == Catalog.Find(ticket.Species).BottleName))); }
             public bool CanConsume(OperationTicket ticket) { return Find(ticket) is ItemDrop.ItemData; }
             public bool Consume(OperationTicket ticket) { ItemDrop.ItemData item = Find(ticket); return item is ItemDrop.ItemData && inventory.RemoveItem(item, 1); }
             private static ItemDrop.ItemData Bottle(OperationTicket ticket, bool stored = false)
@@ -378,7 +378,7 @@ namespace TrophyGuard
                 if (!prefab) return null;
                 ItemDrop.ItemData result = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 result.m_stack = 1; result.m_dropPrefab = prefab;
-                if (stored || (!ticket.Capture && ticket.Payload.Length > 0)) result.m_customData["TrophyGuard.resting"] = ticket.Payload;
+                if (stored || (!ticket.Capture && ticket.Payload.Length > 0)) result.m_customData[BottleState.ItemKey] = ticket.Payload;
                 return result;
             }
             /// <summary>

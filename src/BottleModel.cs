@@ -210,10 +210,10 @@ internal static class BottleModel
             {
                 if (stream == null) throw new InvalidDataException("Missing bottle atlas");
                 stream.CopyTo(bytes);
-                Texture2D source128 = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                Texture2D image = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 try
                 {
-                    if (!Jotunn.Utils.AssetUtils.LoadImage(source128, bytes.ToArray()))
+                    if (!Jotunn.Utils.AssetUtils.LoadImage(image, bytes.ToArray()))
                         throw new InvalidDataException("Invalid bottle atlas");
                     atlas = new Texture2D(128, 128, TextureFormat.RGBA32, false)
                     { name = "Bottle_atlas", filterMode = FilterMode.Point,
@@ -223,12 +223,12 @@ internal static class BottleModel
                     // reads x=3 from (3.5*256/128)=7.
                     for (int y = 0; y < 128; y++)
                         for (int x = 0; x < 128; x++)
-                            pixels[y * 128 + x] = source128.GetPixel(
-                                (int)((x + 0.5f) * source128.width / 128f),
-                                (int)((y + 0.5f) * source128.height / 128f));
+                            pixels[y * 128 + x] = image.GetPixel(
+                                (int)((x + 0.5f) * image.width / 128f),
+                                (int)((y + 0.5f) * image.height / 128f));
                     atlas.SetPixels(pixels); atlas.Apply(false, true);
                 }
-                finally { UnityEngine.Object.Destroy(source128); }
+                finally { UnityEngine.Object.Destroy(image); }
             }
             fade = new Texture2D(256, 1, TextureFormat.RGBA32, false)
             { name = "Bottle_mist_fade", filterMode = FilterMode.Bilinear,

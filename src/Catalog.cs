@@ -457,9 +457,9 @@ internal static class Catalog {
           weapon.m_attackStatusEffect = value;
         }
 
-        if (species.Id == "GoblinShaman" && weapon.m_attackStatusEffect is SE_Shield shaderShield) {
+        if (species.Id == "GoblinShaman" && weapon.m_attackStatusEffect is SE_Shield shamanShield) {
           if (!shield) {
-            shield = UnityEngine.Object.Instantiate(shaderShield);
+            shield = UnityEngine.Object.Instantiate(shamanShield);
             shield.name = ShieldName;
             AccessTools.Field(typeof(StatusEffect), "m_nameHash").SetValue(shield, 0);
             shield.m_absorbDamage *= Rules.StatFactor;
@@ -567,26 +567,26 @@ internal static class Catalog {
       }
 
       projectile.transform.localScale *= species.Scale;
-      foreach (Projectile projection in projectile.GetComponentsInChildren<Projectile>(true)) {
-        projection.m_rayRadius *= species.Scale;
-        projection.m_aoe *= species.Scale;
-        projection.m_hitFriendly = false;
+      foreach (Projectile missile in projectile.GetComponentsInChildren<Projectile>(true)) {
+        missile.m_rayRadius *= species.Scale;
+        missile.m_aoe *= species.Scale;
+        missile.m_hitFriendly = false;
         // In these biomes only the listed explosion impacts survive, cloned and scaled. All other
         // hit, random, timeout and item-respawn spawns are removed.
         if (species.Biome is BottleBiome.Mistlands or BottleBiome.AshLands or BottleBiome.DeepNorth) {
-          GameObject impact = projection.m_spawnOnHit;
+          GameObject impact = missile.m_spawnOnHit;
           bool preservedImpact =
             species.Id == "DvergerMageFire" && impact &&
             (impact.name == "DvergerStaffFire_fire_aoe" ||
               impact.name == "DvergerStaffFire_clusterbomb_aoe") ||
             species.Id == "Charred_Mage" && impact && impact.name == "charred_fireball_aoe" ||
             species.Id == "FallenValkyrie" && impact && impact.name == "FallenValkyrie_projectile_explosion";
-          projection.m_spawnOnHit = preservedImpact
+          missile.m_spawnOnHit = preservedImpact
             ? CloneProjectile(impact, species)
             : null;
-          projection.m_randomSpawnOnHit = new List<GameObject>();
-          projection.m_spawnOnTtl = false;
-          projection.m_respawnItemOnHit = false;
+          missile.m_randomSpawnOnHit = new List<GameObject>();
+          missile.m_spawnOnTtl = false;
+          missile.m_respawnItemOnHit = false;
         }
       }
 
@@ -612,12 +612,12 @@ internal static class Catalog {
   /// their distance from 1, so 1.5 becomes 1.1.
   /// </summary>
   private static SE_Stats CloneDvergrEffect(string originalName, string name) {
-    SE_Stats heal = PrefabManager.Cache.GetPrefab<SE_Stats>(originalName);
-    if (!heal) {
+    SE_Stats original = PrefabManager.Cache.GetPrefab<SE_Stats>(originalName);
+    if (!original) {
       throw new InvalidOperationException("Missing dvergr effect: " + originalName);
     }
 
-    SE_Stats clone = UnityEngine.Object.Instantiate(heal);
+    SE_Stats clone = UnityEngine.Object.Instantiate(original);
     clone.name = name;
     AccessTools.Field(typeof(StatusEffect), "m_nameHash").SetValue(clone, 0);
     clone.m_healthPerTick *= Rules.StatFactor;

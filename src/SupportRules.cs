@@ -7,7 +7,7 @@ namespace TrophyGuard
 {
   [HarmonyPatch(typeof(BaseAI), "HaveFriendInRange",
     new Type[] { typeof(List<Character>), typeof(float) })]
-  internal static class DvergrFriend
+  internal static class SupportFriend
   {
     // Support species pick their friend through the guardian's own rules instead of the base AI's
     // faction check.
@@ -32,7 +32,7 @@ namespace TrophyGuard
 
   [HarmonyPatch(typeof(BaseAI), "HaveHurtFriendInRange",
     new Type[] { typeof(List<Character>), typeof(float) })]
-  internal static class DvergrHurtFriend
+  internal static class SupportHurtFriend
   {
     private static bool Prefix(
       BaseAI __instance,
@@ -41,7 +41,7 @@ namespace TrophyGuard
       ref Character __result)
     {
       Guardian guardian = __instance.GetComponent<Guardian>();
-      if (guardian == null || !DvergrFriend.SupportSpecies(guardian.SpeciesId))
+      if (guardian == null || !SupportFriend.SupportSpecies(guardian.SpeciesId))
         return true;
       // The true flag asks SupportTarget for hurt friends only.
       __result = guardian.SupportTarget(characters, range, true);

@@ -93,8 +93,7 @@ internal sealed class AllianceReplica
     {
         if (revision < 0 || revision <= Revision)
             return false;
-        AllianceSet next = AllianceSet.Decode(snapshot);
-        permissions = next;
+        permissions = AllianceSet.Decode(snapshot);
         Revision = revision;
         return true;
     }

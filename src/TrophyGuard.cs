@@ -365,8 +365,8 @@ namespace TrophyGuard
             private ItemDrop.ItemData Find(OperationTicket ticket) { return inventory.GetAllItems().FirstOrDefault(i => i.m_stack > 0 && (
                 ticket.Capture ? i.m_dropPrefab && i.m_dropPrefab.name == ticket.Vial :
                 Catalog.FromItem(i)?.Id == ticket.Species && (ticket.Payload.Length > 0 ? (i.m_customData.TryGetValue(BottleState.ItemKey, out string stored) && stored == ticket.Payload) : i.m_dropPrefab.name == Catalog.Find(ticket.Species).BottleName))); }
-            public bool CanConsume(OperationTicket ticket) { return Find(ticket) is ItemDrop.ItemData; }
-            public bool Consume(OperationTicket ticket) { ItemDrop.ItemData item = Find(ticket); return item is ItemDrop.ItemData && inventory.RemoveItem(item, 1); }
+            public bool CanConsume(OperationTicket ticket) { return Find(ticket) != null; }
+            public bool Consume(OperationTicket ticket) { ItemDrop.ItemData item = Find(ticket); return item != null && inventory.RemoveItem(item, 1); }
             private static ItemDrop.ItemData Bottle(OperationTicket ticket, bool stored = false)
             {
                 Species species = Catalog.Find(ticket.Species);
@@ -385,10 +385,10 @@ namespace TrophyGuard
             /// Stackable items may merge into an existing stack; single items need a free slot.
             /// </summary>
             private bool CanAdd(ItemDrop.ItemData item) { return item.m_shared.m_maxStackSize != 1 ? inventory.CanAddItem(item, -1) : inventory.GetEmptySlots() > 0; }
-            public bool CanRefund(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket); return item is ItemDrop.ItemData && CanAdd(item); }
-            public bool Refund(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket); return item is ItemDrop.ItemData && inventory.AddItem(item); }
-            public bool CanStore(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket, true); return item is ItemDrop.ItemData && CanAdd(item); }
-            public bool Store(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket, true); return item is ItemDrop.ItemData && inventory.AddItem(item); }
+            public bool CanRefund(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket); return item != null && CanAdd(item); }
+            public bool Refund(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket); return item != null && inventory.AddItem(item); }
+            public bool CanStore(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket, true); return item != null && CanAdd(item); }
+            public bool Store(OperationTicket ticket) { ItemDrop.ItemData item = Bottle(ticket, true); return item != null && inventory.AddItem(item); }
         }
     }
 }

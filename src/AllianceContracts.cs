@@ -134,7 +134,7 @@ internal sealed class AllianceJournal
             !long.TryParse(f[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out long owner) ||
             !long.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out long ally) ||
             !Guid.TryParseExact(f[2], "N", out _) || (f[3] != "0" && f[3] != "1") ||
-            !requests.Add(owner.ToString(CultureInfo.InvariantCulture) + '|' + f[2]))
+            !requests.Add(Key(owner, f[2])))
             throw new InvalidDataException("Invalid allies journal");
         permissions.Set(owner, ally, f[3] == "1");
         rows.Add(line);
@@ -149,8 +149,11 @@ internal sealed class AllianceJournal
 
     internal bool HasRequest(long owner, string nonce)
     {
-        lock (state) return requests.Contains(owner.ToString(CultureInfo.InvariantCulture) + '|' + nonce);
+        lock (state) return requests.Contains(Key(owner, nonce));
     }
+
+    private static string Key(long owner, string nonce) =>
+        owner.ToString(CultureInfo.InvariantCulture) + '|' + nonce;
 
     /// <summary>
     /// Returns null when the caller already holds the current revision. The revision counts rows,
@@ -172,7 +175,7 @@ internal sealed class AllianceJournal
     {
         if (owner == 0 || ally == 0 || owner == ally || !Guid.TryParseExact(nonce, "N", out _))
             throw new InvalidDataException("Invalid ally request");
-        string key = owner.ToString(CultureInfo.InvariantCulture) + '|' + nonce;
+        string key = Key(owner, nonce);
         string line = owner.ToString(CultureInfo.InvariantCulture) + '|' +
             ally.ToString(CultureInfo.InvariantCulture) + '|' + nonce + '|' + (allowed ? "1" : "0");
         lock (writer)
